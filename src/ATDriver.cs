@@ -10,9 +10,7 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using MQTTnet;
-using MQTTnet.Server;
 using MQTTnet.Client;
-using MQTTnet.Diagnostics;
 using MQTTnet.Protocol;
 using MQTTnet.Extensions.ManagedClient;
 namespace localMQTT
