@@ -86,7 +86,6 @@ namespace localMQTT
         {
             get
             {
-                MessageBox.Show("co vo");
                 this._ctlDriverAddress = new ctlDriverAddressMqtt(this);
                 return this._ctlDriverAddress;
             }
