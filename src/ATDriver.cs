@@ -238,14 +238,10 @@ namespace localMQTT
             int port = int.Parse(this._DriverAddress[1]);
             string pass = this._DriverAddress[2];
             string user = this._DriverAddress[3];
-            bool cleanSection = true;
+            bool cleanSection = false;
             if (this._DriverAddress[5] == "True")
             {
                 cleanSection = true;
-            }
-            foreach (string test in this._DriverAddress)
-            {
-                MessageBox.Show(test);
             }
             TimeSpan timeout = TimeSpan.FromSeconds(int.Parse(this._DriverAddress[4]));
             this.ResponseTimout = int.Parse(this._DriverAddress[7]);
@@ -255,7 +251,7 @@ namespace localMQTT
                 ClientOptions = new MQTTnet.Client.MqttClientOptions
                 {
                     ClientId = this.Id,
-                    Credentials = new MqttPassword(user, pass),
+                    Credentials = new MqttPassword(pass, user),
                     ChannelOptions = new MqttClientTcpOptions
                     {
                         Server = broker,
@@ -902,8 +898,8 @@ namespace localMQTT
     {
         string _pass, _user;
         /// <summary>
-        /// Values are stored under the names as passed. Callers must follow this parameter order,
-        /// which BuildMqttManagedClient relies on.
+        /// Password first, then user name: BuildMqttManagedClient passes fields [2] and [3] in
+        /// this order.
         /// </summary>
         public MqttPassword(string _pass, string _user)
         {
