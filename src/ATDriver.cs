@@ -721,7 +721,7 @@ namespace localMQTT
                 {
                     byte[] Values = new byte[4];
                     byte[] tempHigh = BitConverter.GetBytes(Convert.ToSingle(WritePack.Value));
-                    if (this._DriverAddress[6] == "True")
+                    if (this._DriverAddress[6] != "True")
                     {
                         Values[2] = tempHigh[3];
                         Values[3] = tempHigh[2];
@@ -741,7 +741,7 @@ namespace localMQTT
                 {
                     byte[] Values = new byte[8];
                     byte[] tempHigh = BitConverter.GetBytes(Convert.ToDouble(WritePack.Value));
-                    if (this._DriverAddress[6] == "True")
+                    if (this._DriverAddress[6] != "True")
                     {
                         Values[6] = tempHigh[7];
                         Values[7] = tempHigh[6];
