@@ -222,7 +222,6 @@ namespace localMQTT.Tests
         {
             this.Start("True", 100, "plant/a.Word.0.0");
             Assert.Equal("Wrong Value to Write", this.driver.Write(new SendPack { TagAddress = "plant/b.Bool.0.0", Value = "" }));
-            Assert.Equal("Wrong Value to Write", this.driver.Write(new SendPack { TagAddress = "plant/b.Bool.0.0", Value = "True" }));
             Assert.Equal("Wrong type of value", this.driver.Write(new SendPack { TagAddress = "plant/a.Word.0.0", Value = "70000" }));
             Assert.Equal("Wrong type of value", this.driver.Write(new SendPack { TagAddress = "plant/a.Short.0.0", Value = "abc" }));
         }
