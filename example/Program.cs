@@ -43,7 +43,11 @@ namespace localMQTT
                 driver.TagAddressDesignMode = args[i];
                 driver.AddTag();
             }
-            driver.Connect();
+            if (!driver.Connect())
+            {
+                Console.WriteLine("Connect failed: check the driver address");
+                return;
+            }
             object sync = new object();
             string[] last = new string[args.Length];
             System.Threading.Timer poll = new System.Threading.Timer(_ =>

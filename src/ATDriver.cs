@@ -18,6 +18,7 @@ namespace localMQTT
 	public class ATDriver : IDriverPlugin, IDisposable
     {
         public IManagedMqttClient _MqttManagedClient = null;
+        protected IManagedMqttClient _MqttHandledClient = null;
         public List<CustomMqttApplicationMessage> _MqttApplicationMessages = null;
         protected string[] _DriverAddress = null;
         protected string _TaskName = "";
@@ -201,7 +202,9 @@ namespace localMQTT
         #region Connect & Disconnect
         public bool Connect()
         {
-            BuildMqttManagedClient();
+            // A driver address that does not parse faults the returned task before it connects.
+            if (BuildMqttManagedClient().IsFaulted)
+                return false;
             // bandau1 is static, so only one reconnect loop runs per process, however many driver
             // instances call Connect.
             if (bandau1 == "0")
@@ -227,9 +230,9 @@ namespace localMQTT
 
         public async Task BuildMqttManagedClient()
         {
-            // The client id is the MAC of the first adapter that is up. It is empty when no
-            // adapter is up.
-            this.Id = GetMacAddress();
+            // The client id is the MAC of the first adapter that is up (empty when none is) and a
+            // random part, so that two drivers on one machine do not take each other's place.
+            this.Id = GetMacAddress() + "-" + Guid.NewGuid().ToString("N").Substring(0, 8);
             // Driver address fields, split on '!': [0] broker host, [1] port, [2] and [3]
             // credentials, [4] keep-alive in seconds, [5] clean-session text, [6] byte-order flag,
             // [7] staleness limit in Read calls. Fewer than eight fields throws IndexOutOfRange
@@ -265,51 +268,54 @@ namespace localMQTT
 
             try
             {
-                // The client is only created if absent, but the event handlers below are attached
-                // on every call. Calling this again adds another set of handlers to the same
-                // client.
+                // The client is only created if absent, and the event handlers below are attached
+                // once to each client, so calling this again adds none.
                 if (_MqttManagedClient == null)
                     this._MqttManagedClient = new MqttFactory().CreateManagedMqttClient();
-                // Each incoming message replaces the stored payload of the first matching topic
-                // and stamps it with local time. Read compares that stamp to detect fresh data.
-                // Messages on unregistered topics are dropped.
-                _MqttManagedClient.ApplicationMessageReceived += (s, e) =>
+                if (this._MqttHandledClient != this._MqttManagedClient)
                 {
-                        string topic = e.ApplicationMessage.Topic;
+                    this._MqttHandledClient = this._MqttManagedClient;
+                    // Each incoming message replaces the stored payload of the first matching topic
+                    // and stamps it with local time. Read compares that stamp to detect fresh data.
+                    // Messages on unregistered topics are dropped.
+                    _MqttManagedClient.ApplicationMessageReceived += (s, e) =>
+                    {
+                            string topic = e.ApplicationMessage.Topic;
+                            for (int i = 0; i < this._MqttApplicationMessages.Count; i++)
+                            {
+                                if (this._MqttApplicationMessages[i].Topic == topic)
+                                {
+                                    this._MqttApplicationMessages[i].Payload = e.ApplicationMessage.Payload;
+                                    this._MqttApplicationMessages[i].Timestamp = DateTime.Now;
+                                    break;
+                                }
+                            }
+                    };
+                    // Subscriptions are re-issued on every Connected event, so each topic is
+                    // subscribed again after the 10-minute restart or any reconnect. Quality of
+                    // service is at-most-once, so messages missed while disconnected are not replayed.
+                    _MqttManagedClient.Connected += async (s, e) =>
+                    {
                         for (int i = 0; i < this._MqttApplicationMessages.Count; i++)
                         {
-                            if (this._MqttApplicationMessages[i].Topic == topic)
+                            this._MqttManagedClient.SubscribeAsync(new TopicFilterBuilder().WithTopic(this._MqttApplicationMessages[i].Topic)
+                                .WithQualityOfServiceLevel(MqttQualityOfServiceLevel.AtMostOnce).Build());
+                        }
+                    };
+                    _MqttManagedClient.Disconnected += (s, e) =>
+                    {
+                        if (bandau == "1")
+                        {
+                            try
                             {
-                                this._MqttApplicationMessages[i].Payload = e.ApplicationMessage.Payload;
-                                this._MqttApplicationMessages[i].Timestamp = DateTime.Now;
-                                break;
+                                _MqttManagedClient.StartAsync((IManagedMqttClientOptions)options);
+                            }
+                            catch
+                            {
                             }
                         }
-                };
-                // Subscriptions are re-issued on every Connected event, so each topic is
-                // subscribed again after the 10-minute restart or any reconnect. Quality of
-                // service is at-most-once, so messages missed while disconnected are not replayed.
-                _MqttManagedClient.Connected += async (s, e) =>
-                {
-                    for (int i = 0; i < this._MqttApplicationMessages.Count; i++)
-                    {
-                        this._MqttManagedClient.SubscribeAsync(new TopicFilterBuilder().WithTopic(this._MqttApplicationMessages[i].Topic)
-                            .WithQualityOfServiceLevel(MqttQualityOfServiceLevel.AtMostOnce).Build());
-                    }
-                };
-                _MqttManagedClient.Disconnected += (s, e) =>
-                {
-                    if (bandau == "1")
-                    {
-                        try
-                        {
-                            _MqttManagedClient.StartAsync((IManagedMqttClientOptions)options);
-                        }
-                        catch
-                        {
-                        }
-                    }
-                };
+                    };
+                }
                 await _MqttManagedClient.StartAsync(options);
             }
             catch (Exception ex)
@@ -348,6 +354,7 @@ namespace localMQTT
         {
             try
             {
+                bandau = "0";
                 if (_MqttManagedClient.IsStarted == true)
                     _MqttManagedClient.StopAsync();
                 // Gives the stop a short 100 ms head start before the runtime continues.
@@ -372,8 +379,9 @@ namespace localMQTT
             {
                 if (_MqttManagedClient.IsConnected == true)
                 {
-                    // bandau is static and only ever set to "1" here. Automatic restarts in the
-                    // Disconnected handler begin only after some Read has seen a live connection.
+                    // bandau is static: set to "1" here and to "0" by Disconnect and Dispose.
+                    // Automatic restarts in the Disconnected handler begin only after some Read
+                    // has seen a live connection, and end when the driver is stopped.
                     bandau = "1";
                 }
                 SendPack result = new SendPack();
@@ -393,7 +401,7 @@ namespace localMQTT
                                 byte[] tempvalue = new byte[1];
                                 // Typed data starts at payload offset 8. Bool uses the single byte
                                 // at [8], and only the value 1 means true. A payload shorter than
-                                // the data it needs throws, and the exception is caught below.
+                                // the data it needs throws, and Read returns null below.
                                 tempvalue[0] = this._MqttApplicationMessages[i].Payload[8];
                                 if (tempvalue[0] == 1)
                                     result.Value = true.ToString();
@@ -612,6 +620,11 @@ namespace localMQTT
                 }
                 // Reached when no registered topic equals the tag's topic. A tag that AddTag never
                 // added always reads null.
+                return null;
+            }
+            catch (IndexOutOfRangeException)
+            {
+                // A payload shorter than its data type reads as no value.
                 return null;
             }
             catch (Exception ex)
@@ -887,6 +900,7 @@ namespace localMQTT
         {
             try
             {
+                bandau = "0";
                 _MqttManagedClient.StopAsync();
             }
             catch { }

@@ -15,7 +15,7 @@ namespace localMQTT.Tests
     /// <summary>
     /// Debian's mosquitto on a free loopback port, and a device client on it that publishes tag
     /// payloads and keeps what the driver writes to Write/#. The tests run one at a time: they
-    /// share the driver's static fields and its client id.
+    /// share the driver's static fields.
     /// </summary>
     public class Broker : IDisposable
     {

@@ -21,9 +21,6 @@ namespace localMQTT.Tests
 
         public void Dispose()
         {
-            // Once a Read has seen a connection, the static bandau makes any stop restart the
-            // client; turn it off so that the next test's driver does not share the broker with this one.
-            ATDriver.bandau = "0";
             if (this.driver != null) this.driver.Dispose();
         }
 
@@ -134,6 +131,14 @@ namespace localMQTT.Tests
                 Assert.Equal(this._Broker.Port, this.driver.options.ClientOptions.ChannelOptions.Port);
                 Assert.True(Broker.Wait(() => this.driver._MqttManagedClient.IsConnected));
             }
+            Assert.False(new ATDriver { DriverAddress = "127.0.0.1!port!!!60!True!True!100" }.Connect());
+
+            // A second driver on this machine keeps its own connection beside the first.
+            ATDriver other = new ATDriver { DriverAddress = this.driver.DriverAddress };
+            Assert.True(other.Connect());
+            Assert.True(Broker.Wait(() => other._MqttManagedClient.IsConnected));
+            Assert.False(Broker.Wait(() => !this.driver._MqttManagedClient.IsConnected || !other._MqttManagedClient.IsConnected, 1500));
+            other.Dispose();
         }
 
         [Theory]
@@ -170,6 +175,14 @@ namespace localMQTT.Tests
 
             Assert.Null(this.Read("q/silent.Word.0.0"));
             Assert.Null(this.Read("q/never.Word.0.0"));
+
+            // A payload too short for its data type reads as null, without stopping the caller.
+            this.Send("q/silent", 1);
+            string value = "unread";
+            Thread reader = new Thread(() => value = this.Read("q/silent.Word.0.0")) { IsBackground = true };
+            reader.Start();
+            Assert.True(reader.Join(2000));
+            Assert.Null(value);
         }
 
         [Fact]
@@ -178,7 +191,6 @@ namespace localMQTT.Tests
             this.Start("True", 100, "plant/a.Word.0.0");
             this.Send("plant/a", 1, 0, 1);
             Assert.Equal("1", this.Read("plant/a.Word.0.0"));
-            ATDriver.bandau = "0";
             Assert.True(this.driver.Disconnect());
             Assert.False(this.driver._MqttManagedClient.IsStarted);
             this.Publish("plant/a", 1, 0, 2);
@@ -186,6 +198,7 @@ namespace localMQTT.Tests
             Assert.Equal("1", this.Read("plant/a.Word.0.0"));
 
             this.Start("True", 100, "plant/a.Word.0.0");
+            Assert.NotNull(this.Read("plant/a.Word.0.0"));
             this.driver.Dispose();
             Assert.False(this.driver._MqttManagedClient.IsStarted);
         }
