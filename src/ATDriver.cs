@@ -25,8 +25,8 @@ namespace localMQTT
         protected string[] _TagAddress = null;
         protected Timer _LicenseTimer = null;
         protected UserControl _ctlDriverAddress = null;
-        static public string bandau = "0";
-        static public string bandau1 = "0";
+        static public string restartOnDisconnect = "0";
+        static public string restartLoopStarted = "0";
         public ManagedMqttClientOptions options = new ManagedMqttClientOptions();
         public int ResponseTimout = 500;
         private string Id = "";
@@ -205,12 +205,12 @@ namespace localMQTT
             // A driver address that does not parse faults the returned task before it connects.
             if (BuildMqttManagedClient().IsFaulted)
                 return false;
-            // bandau1 is static, so only one reconnect loop runs per process, however many driver
-            // instances call Connect.
-            if (bandau1 == "0")
+            // restartLoopStarted is static, so only one restart loop runs per process, however many
+            // driver instances call Connect.
+            if (restartLoopStarted == "0")
             {
-                bandau1 = "1";
-                Task taskB = Task.Factory.StartNew((Action)(() => abc()));
+                restartLoopStarted = "1";
+                Task taskB = Task.Factory.StartNew((Action)(() => RestartLoop()));
             }
             return true;
         }
@@ -304,7 +304,7 @@ namespace localMQTT
                     };
                     _MqttManagedClient.Disconnected += (s, e) =>
                     {
-                        if (bandau == "1")
+                        if (restartOnDisconnect == "1")
                         {
                             try
                             {
@@ -324,20 +324,20 @@ namespace localMQTT
                 MessageBox.Show(ex.ToString());
             }
         }
-        public static int demconnect = 0;
+        public static int restartLoopTicks = 0;
         /// <summary>
         /// Background loop ticks every 5 s. After 120 ticks (120 × 5 s = 10 minutes) it stops the
-        /// client. The Disconnected handler then restarts it once bandau is "1", which forces a
-        /// reconnect every ten minutes. The loop never exits.
+        /// client. The Disconnected handler then restarts it once restartOnDisconnect is "1", which
+        /// forces a reconnect every ten minutes. The loop never exits.
         /// </summary>
-        public void abc()
+        public void RestartLoop()
         {
             while (true)
             {
-                demconnect = demconnect + 1;
-                if (demconnect >= 120)
+                restartLoopTicks = restartLoopTicks + 1;
+                if (restartLoopTicks >= 120)
                 {
-                    demconnect = 0;
+                    restartLoopTicks = 0;
                     try
                     {
                         _MqttManagedClient.StopAsync();
@@ -354,7 +354,7 @@ namespace localMQTT
         {
             try
             {
-                bandau = "0";
+                restartOnDisconnect = "0";
                 if (_MqttManagedClient.IsStarted == true)
                     _MqttManagedClient.StopAsync();
                 // Gives the stop a short 100 ms head start before the runtime continues.
@@ -379,10 +379,10 @@ namespace localMQTT
             {
                 if (_MqttManagedClient.IsConnected == true)
                 {
-                    // bandau is static: set to "1" here and to "0" by Disconnect and Dispose.
-                    // Automatic restarts in the Disconnected handler begin only after some Read
-                    // has seen a live connection, and end when the driver is stopped.
-                    bandau = "1";
+                    // restartOnDisconnect is static: set to "1" here and to "0" by Disconnect and
+                    // Dispose. Automatic restarts in the Disconnected handler begin only after some
+                    // Read has seen a live connection, and end when the driver is stopped.
+                    restartOnDisconnect = "1";
                 }
                 SendPack result = new SendPack();
                 result.TagAddress = this.TagAddress;
@@ -900,7 +900,7 @@ namespace localMQTT
         {
             try
             {
-                bandau = "0";
+                restartOnDisconnect = "0";
                 _MqttManagedClient.StopAsync();
             }
             catch { }
