@@ -369,9 +369,9 @@ namespace localMQTT
         #endregion
 
         #region Read
-        public List<int> _demmodbus = new List<int>();
-        public List<DateTime> _oldtimespan = new List<DateTime>();
-        public List<int> _demtimespan = new List<int>();
+        public List<int> _BadQualityCount = new List<int>();
+        public List<DateTime> _LastTimestamp = new List<DateTime>();
+        public List<int> _StaleReadCount = new List<int>();
 
         public SendPack Read()
         {
@@ -388,10 +388,10 @@ namespace localMQTT
                 result.TagAddress = this.TagAddress;
                 for (int i = 0; i < this._MqttApplicationMessages.Count; i++)
                 {
-                    // _MqttApplicationMessages, _oldtimespan, _demtimespan and _demmodbus are
-                    // parallel lists sharing index i. AddTag appends to all four together, so they
-                    // must never be reordered or trimmed separately. The first entry whose topic
-                    // matches wins.
+                    // _MqttApplicationMessages, _LastTimestamp, _StaleReadCount and _BadQualityCount
+                    // are parallel lists sharing index i. AddTag appends to all four together, so
+                    // they must never be reordered or trimmed separately. The first entry whose
+                    // topic matches wins.
                     if (this._MqttApplicationMessages[i].Topic == this._TagAddress[0])
                     {
                         if (this._MqttApplicationMessages[i].Payload != null)
@@ -549,24 +549,24 @@ namespace localMQTT
                             }
                             // Read only yields a value when the payload's last byte is 1, which
                             // acts as a quality flag. A new message resets the staleness counter,
-                            // and any non-1 quality increments _demmodbus. After 5 bad messages in
-                            // a row the tag reads null. The counter is clamped at 5 so it cannot
-                            // grow without bound.
-                            if (this._MqttApplicationMessages[i].Timestamp != this._oldtimespan[i])
+                            // and any non-1 quality increments _BadQualityCount. After 5 bad
+                            // messages in a row the tag reads null. The counter is clamped at 5 so
+                            // it cannot grow without bound.
+                            if (this._MqttApplicationMessages[i].Timestamp != this._LastTimestamp[i])
                             {
-                                this._demtimespan[i] = 0;
-                                this._oldtimespan[i] = this._MqttApplicationMessages[i].Timestamp;
+                                this._StaleReadCount[i] = 0;
+                                this._LastTimestamp[i] = this._MqttApplicationMessages[i].Timestamp;
                                 if (this._MqttApplicationMessages[i].Payload.Last() == 1)
                                 {
-                                    this._demmodbus[i] = 0;
+                                    this._BadQualityCount[i] = 0;
                                     return result;
                                 }
                                 else
                                 {
-                                    this._demmodbus[i]++;
-                                    if (this._demmodbus[i] >= 5)
+                                    this._BadQualityCount[i]++;
+                                    if (this._BadQualityCount[i] >= 5)
                                     {
-                                        this._demmodbus[i] = 5;
+                                        this._BadQualityCount[i] = 5;
                                         return null;
                                     }
                                     else
@@ -577,15 +577,15 @@ namespace localMQTT
                             }
                             else
                             {
-                                // No new message since the last Read call. _demtimespan counts
+                                // No new message since the last Read call. _StaleReadCount counts
                                 // Read calls, not milliseconds. Once it reaches ResponseTimout
                                 // (field [7] of the driver address) the tag is reported as null
                                 // until fresh data arrives. The counter is clamped so it never
                                 // overflows while the topic stays silent.
-                                this._demtimespan[i]++;
-                                if (this._demtimespan[i] >= this.ResponseTimout)
+                                this._StaleReadCount[i]++;
+                                if (this._StaleReadCount[i] >= this.ResponseTimout)
                                 {
-                                    this._demtimespan[i] = this.ResponseTimout;
+                                    this._StaleReadCount[i] = this.ResponseTimout;
 
                                     return null;
                                 }
@@ -596,15 +596,15 @@ namespace localMQTT
                                     // follows the same 5-strike rule as for new messages.
                                     if (this._MqttApplicationMessages[i].Payload.Last() == 1)
                                     {
-                                        this._demmodbus[i] = 0;
+                                        this._BadQualityCount[i] = 0;
                                         return result;
                                     }
                                     else
                                     {
-                                        this._demmodbus[i]++;
-                                        if (this._demmodbus[i] >= 5)
+                                        this._BadQualityCount[i]++;
+                                        if (this._BadQualityCount[i] >= 5)
                                         {
-                                            this._demmodbus[i] = 5;
+                                            this._BadQualityCount[i] = 5;
                                             return null;
                                         }
                                         else
@@ -883,12 +883,12 @@ namespace localMQTT
             // Only the topic part of the design-mode address is kept. The three tracking lists get
             // their entries at the same index so Read can use i for all of them. The start time
             // makes the first received message count as new.
-            CustomMqttApplicationMessage mtq = new CustomMqttApplicationMessage();
-            mtq.Topic = this.TagAddressDesignMode.Split('.')[0];
-            this._MqttApplicationMessages.Add(mtq);
-            this._demtimespan.Add(0);
-            this._oldtimespan.Add(DateTime.Now);
-            this._demmodbus.Add(0);
+            CustomMqttApplicationMessage message = new CustomMqttApplicationMessage();
+            message.Topic = this.TagAddressDesignMode.Split('.')[0];
+            this._MqttApplicationMessages.Add(message);
+            this._StaleReadCount.Add(0);
+            this._LastTimestamp.Add(DateTime.Now);
+            this._BadQualityCount.Add(0);
 
             return true;
         }
