@@ -50,7 +50,7 @@ namespace localMQTT
         {
             // Exposes the underlying MQTT client. Setting it before Connect makes
             // BuildMqttManagedClient reuse that client instead of creating one.
-            get { return (IManagedMqttClient)this._MqttManagedClient;}
+            get { return this._MqttManagedClient;}
             set { this._MqttManagedClient = (IManagedMqttClient)value; }
         }
 
@@ -210,7 +210,7 @@ namespace localMQTT
             if (restartLoopStarted == "0")
             {
                 restartLoopStarted = "1";
-                Task taskB = Task.Factory.StartNew((Action)(() => RestartLoop()));
+                Task.Factory.StartNew(() => RestartLoop());
             }
             return true;
         }
@@ -308,7 +308,7 @@ namespace localMQTT
                         {
                             try
                             {
-                                _MqttManagedClient.StartAsync((IManagedMqttClientOptions)options);
+                                _MqttManagedClient.StartAsync(options);
                             }
                             catch
                             {
@@ -465,7 +465,7 @@ namespace localMQTT
                                 {
                                     // Same word-swapped layout as DWord, but the result is signed.
                                     // A high bit set in byte [2] yields a negative value.
-                                    int32value = (tempvalue[2] << 24) | (tempvalue[3] << 16) | (tempvalue[0] << 8) | (tempvalue[1]); ;
+                                    int32value = (tempvalue[2] << 24) | (tempvalue[3] << 16) | (tempvalue[0] << 8) | (tempvalue[1]);
                                 }
                                 result.Value = int32value.ToString();
                             }
@@ -678,10 +678,9 @@ namespace localMQTT
                 }
                 else if (WritePack.TagAddress.Split('.')[1] == "Short")
                 {
-                    byte[] Values = new byte[2];
                     // BitConverter gives little-endian bytes; swapping them sends the Short
                     // big-endian, e.g. -2 becomes 0xFF 0xFE.
-                    Values = BitConverter.GetBytes(Convert.ToInt16(WritePack.Value));
+                    byte[] Values = BitConverter.GetBytes(Convert.ToInt16(WritePack.Value));
                     byte tempHigh = Values[0];
                     Values[0] = Values[1];
                     Values[1] = tempHigh;
