@@ -241,10 +241,10 @@ namespace localMQTT
             int port = int.Parse(this._DriverAddress[1]);
             string pass = this._DriverAddress[2];
             string user = this._DriverAddress[3];
-            bool cleanSection = false;
+            bool cleanSession = false;
             if (this._DriverAddress[5] == "True")
             {
-                cleanSection = true;
+                cleanSession = true;
             }
             TimeSpan timeout = TimeSpan.FromSeconds(int.Parse(this._DriverAddress[4]));
             this.ResponseTimout = int.Parse(this._DriverAddress[7]);
@@ -260,7 +260,7 @@ namespace localMQTT
                         Server = broker,
                         Port = port
                     },
-                    CleanSession = cleanSection,
+                    CleanSession = cleanSession,
                     KeepAlivePeriod = timeout
                 },
                 AutoReconnectDelay = TimeSpan.FromSeconds(1)
@@ -681,9 +681,9 @@ namespace localMQTT
                     // BitConverter gives little-endian bytes; swapping them sends the Short
                     // big-endian, e.g. -2 becomes 0xFF 0xFE.
                     byte[] Values = BitConverter.GetBytes(Convert.ToInt16(WritePack.Value));
-                    byte tempHigh = Values[0];
+                    byte tempLow = Values[0];
                     Values[0] = Values[1];
-                    Values[1] = tempHigh;
+                    Values[1] = tempLow;
                     _MqttManagedClient.PublishAsync(builder => builder.WithTopic(topic).WithPayload(Values).WithAtLeastOnceQoS());
                 }
                 else if (WritePack.TagAddress.Split('.')[1] == "DWord")
