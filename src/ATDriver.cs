@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 using System.Net.NetworkInformation;
 using System.Windows.Forms;
 using DriverPluginInterface;
 using System.Globalization;
-using System.IO;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using MQTTnet;
 using MQTTnet.Client;
